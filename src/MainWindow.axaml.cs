@@ -24,6 +24,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         connTypeList.ItemsSource = connTypes;
         comPortComboBox.ItemsSource = SerialPort.GetPortNames();
+        // Tunnel routing runs Ip_TextInput before the TextBox's own handler takes the text.
+        ipAddressTextBox.AddHandler(TextInputEvent, Ip_TextInput, RoutingStrategies.Tunnel);
     }
 
     public static bool IsValidIp(string text) => IPAddress.TryParse(text, out _);
@@ -49,7 +51,7 @@ public partial class MainWindow : Window
     private void connTypeList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Serial enables only the port picker; any other type enables only the IP field.
-        if (connTypeList.SelectedItem.ToString() == "Serial")
+        if (connTypeList.SelectedItem?.ToString() == "Serial")
         {
             comPortComboBox.IsEnabled = true;
             ipAddressTextBox.IsEnabled = false;
