@@ -154,9 +154,13 @@ public partial class Simulator_Window : Window
         // tick.
         if (!serialPort.IsOpen || serialPort == null) timer.Dispose();
         byte[] buffer = new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x5F };
-       
+        // Each write checks IsOpen under the lock that Window_Closing takes, so none reaches a
+        // closed port.
+        lock (serialPort)
+        {
             if(!serialPort.IsOpen)return ;
             serialPort.Write(buffer, 0, buffer.Length);
+        }
             System.Diagnostics.Debug.WriteLine("Request Sent");
        
        
@@ -164,7 +168,11 @@ public partial class Simulator_Window : Window
             Thread.Sleep(75);
             var SendData = DataMap.WriteMap.GetSendData();
         string hexStr = BitConverter.ToString(SendData).Replace("-", "");
-        serialPort.Write(SendData, 0, SendData.Length);
+        lock (serialPort)
+        {
+            if (!serialPort.IsOpen) return;
+            serialPort.Write(SendData, 0, SendData.Length);
+        }
         System.Diagnostics.Debug.WriteLine($"Data Sent: {hexStr} \n Data Size {SendData.Length}");
     }
 
@@ -471,7 +479,7 @@ public partial class Simulator_Window : Window
 
     private void Window_Closing(object? sender, WindowClosingEventArgs e)
     {
-        serialPort.Close();
+        lock (serialPort) serialPort.Close();
         serialPort.Dispose();
     }
 
