@@ -180,9 +180,17 @@ public partial class Simulator_Window : Window
     {
         // A read may hold only part of a frame, or several frames, so bytes are added to _rxBuffer
         // rather than decoded directly.
-        int bytes = serialPort.BytesToRead;
-        byte[] queue = new byte[bytes];
-        serialPort.Read(queue, 0, bytes);
+        int bytes;
+        byte[] queue;
+        // Bytes that arrive as the window closes are left unread once Window_Closing has closed
+        // the port.
+        lock (serialPort)
+        {
+            if (!serialPort.IsOpen) return;
+            bytes = serialPort.BytesToRead;
+            queue = new byte[bytes];
+            serialPort.Read(queue, 0, bytes);
+        }
 
         System.Diagnostics.Debug.WriteLine($"Received {bytes} bytes");
 

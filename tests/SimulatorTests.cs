@@ -62,7 +62,7 @@ public class SimulatorTests
         Thread.Sleep(100);
         line.Write(good[50..]);
         var debugs = sim.FindControl<TextBox>("debugs")!;
-        Assert.True(line.Until(() => debugs.Text!.Contains("AI 1 , 25.3")));
+        Assert.True(line.Until(() => debugs.Text?.Contains("AI 1 , 25.3") == true));
 
         Assert.True(DataMap.ReadMap.DigitalInputs[4].Status);
         Assert.False(DataMap.ReadMap.DigitalInputs[6].Status);
@@ -117,19 +117,27 @@ public class SimulatorTests
     }
 
     [AvaloniaFact]
-    public void Closing_inside_the_poll_pause_closes_the_port_and_stops_polling()
+    public void Closing_amid_polls_and_replies_closes_the_port_and_stops_polling()
     {
-        using var line = new Line();
-        var sim = Show(line);
-        Assert.True(line.Until(() => line.Received.Count >= Request.Length));
-        sim.Close();
-        int atClose = line.Received.Count;
+        // Closing races the poll timer and the serial thread, so it is tried again and again.
+        for (int i = 0; i < 20; i++)
+        {
+            using var line = new Line();
+            var sim = Show(line);
+            // A request has come without its 102-byte data frame: the poll is in its pause.
+            Assert.True(line.Until(() => line.Received.Count % (Request.Length + 102) == Request.Length));
+            line.Write(Frame(f => f[4] = 1));
+            Thread.Sleep(i % 3);
+            sim.Close();
+            int atClose = line.Received.Count;
 
-        line.Until(() => false, 1200);
-        Assert.Equal(atClose, line.Received.Count);
-        var port = (SerialPort)typeof(Simulator_Window)
-            .GetField("serialPort", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(sim)!;
-        Assert.False(port.IsOpen);
+            // At most the data frame already on its way comes after it; the last round waits past the next tick.
+            line.Until(() => false, i == 19 ? 600 : 100);
+            Assert.InRange(line.Received.Count, atClose, atClose + 102);
+            var port = (SerialPort)typeof(Simulator_Window)
+                .GetField("serialPort", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(sim)!;
+            Assert.False(port.IsOpen);
+        }
     }
 
     private static Simulator_Window Show(Line line)
@@ -199,8 +207,8 @@ public class SimulatorTests
             for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < milliseconds; Thread.Sleep(10))
             {
                 for (nint n; (n = read(_master, buffer, buffer.Length)) > 0;) Received.AddRange(buffer[..(int)n]);
-                Dispatcher.UIThread.RunJobs();
                 if (done()) return true;
+                Dispatcher.UIThread.RunJobs();
             }
             return false;
         }
