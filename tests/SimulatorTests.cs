@@ -46,6 +46,7 @@ public class SimulatorTests
         Assert.Equal(WindowState.Maximized, sim.WindowState);
         var data = DataFrame(d => { d[7] = 0x02; d[70] = 0x12; d[71] = 0x34; d[100] = 0x01; d[101] = 0x02; });
         Assert.True(line.Until(() => line.Holds(Request.Concat(data).ToArray())));
+        Assert.Equal(0x1001u /* B57600 */, line.Speed);
     }
 
     [AvaloniaFact]
@@ -181,6 +182,8 @@ public class SimulatorTests
         [DllImport("libc")] private static extern nint read(int fd, byte[] buffer, nint count);
         [DllImport("libc")] private static extern nint write(int fd, byte[] buffer, nint count);
         [DllImport("libc")] private static extern int close(int fd);
+        [DllImport("libc")] private static extern int tcgetattr(int fd, byte[] termios);
+        [DllImport("libc")] private static extern uint cfgetospeed(byte[] termios);
 
         private readonly int _master, _slave;
         public readonly string Path;
@@ -193,6 +196,17 @@ public class SimulatorTests
             Assert.Equal(0, openpty(out _master, out _slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero));
             fcntl(_master, 4 /* F_SETFL */, 0x800 /* O_NONBLOCK */);
             Path = Marshal.PtrToStringAnsi(ttyname(_slave))!;
+        }
+
+        /// <summary>The line's output speed as set by the program, a termios B constant.</summary>
+        public uint Speed
+        {
+            get
+            {
+                var termios = new byte[64];
+                tcgetattr(_slave, termios);
+                return cfgetospeed(termios);
+            }
         }
 
         public void Write(byte[] bytes) => write(_master, bytes, bytes.Length);
