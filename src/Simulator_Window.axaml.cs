@@ -57,6 +57,7 @@ public partial class Simulator_Window : Window
         catch (Exception e) { 
             
             Console .WriteLine(e.Message);
+            writeDebug($"{DateTime.Now:HH:mm:ss.fff}, Port Error: {e.Message}");
         }
        
 
@@ -292,29 +293,28 @@ public partial class Simulator_Window : Window
         if (map.AnalogInputs[0] != null)
         {
            con1.SetGaugeValue((map.AnalogInputs[0].Value / 10.0));
-            // "#.0" drops the leading zero, so raw 5 shows ".5" and raw 0 shows ".0".
-            con1Txt.Text = (map.AnalogInputs[0].Value / 10.0).ToString("#.0");
+            con1Txt.Text = (map.AnalogInputs[0].Value / 10.0).ToString("0.0");
         }
         if (map.AnalogInputs[1] != null)
         {
             con2.SetGaugeValue(map.AnalogInputs[1].Value / 10.0);
-            con2Txt.Text = (map.AnalogInputs[1].Value / 10.0).ToString("#.0");
+            con2Txt.Text = (map.AnalogInputs[1].Value / 10.0).ToString("0.0");
         }
         if (map.AnalogInputs[2] != null)
         {
             con3.SetGaugeValue(map.AnalogInputs[2].Value / 10.0);
-            con3Txt.Text = (map.AnalogInputs[2].Value / 10.0).ToString("#.0");
+            con3Txt.Text = (map.AnalogInputs[2].Value / 10.0).ToString("0.0");
         }
 
         if (map.AnalogInputs[3] != null)
         {
             con4.SetGaugeValue(map.AnalogInputs[3].Value / 10.0);
-            con4Txt.Text = (map.AnalogInputs[3].Value / 10.0).ToString("#.0");
+            con4Txt.Text = (map.AnalogInputs[3].Value / 10.0).ToString("0.0");
         }
         if (map.AnalogInputs[4] != null)
         {
             con5.SetGaugeValue(map.AnalogInputs[4].Value / 10.0);
-            con5Txt.Text = (map.AnalogInputs[4].Value / 10.0).ToString("#.0");
+            con5Txt.Text = (map.AnalogInputs[4].Value / 10.0).ToString("0.0");
         }
         if (map.AnalogInputs[5] != null)
         {
