@@ -48,11 +48,11 @@ public partial class Simulator_Window : Window
             
             serialPort .PortName = comname;
             serialPort .BaudRate = 57600;
-            serialPort .DataReceived += datarec;
+            serialPort .DataReceived += SerialPort_DataReceived;
             serialPort .Open();
             // The poll timer starts only after Open succeeds, firing at once and then every 500
             // ms. If Open throws, nothing is ever polled.
-            timer = new Timer(UpdateCircularControl, null, 0, 500);
+            timer = new Timer(PollDevice, null, 0, 500);
         }
         catch (Exception e) { 
             
@@ -148,7 +148,7 @@ public partial class Simulator_Window : Window
         }
     }
 
-    private void UpdateCircularControl(object? state)
+    private void PollDevice(object? state)
     {
 
         // Once the port is closed the timer is disposed, and the IsOpen check below stops this
@@ -177,7 +177,7 @@ public partial class Simulator_Window : Window
         System.Diagnostics.Debug.WriteLine($"Data Sent: {hexStr} \n Data Size {SendData.Length}");
     }
 
-    private void datarec(object sender, SerialDataReceivedEventArgs e)
+    private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
         // A read may hold only part of a frame, or several frames, so bytes are added to _rxBuffer
         // rather than decoded directly.
