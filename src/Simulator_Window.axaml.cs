@@ -105,8 +105,8 @@ public partial class Simulator_Window : Window
                 int currentGlobalIndex = (b * 32) + i +1;
                 var led = new Rectangle
                 {
-                    Width = 20,
-                    Height = 20,
+                    Width = BoxSize,
+                    Height = BoxSize,
                     Fill = Brushes.Gray,
                     Stroke = Brushes.Black,
                     StrokeThickness = 1,
@@ -141,7 +141,7 @@ public partial class Simulator_Window : Window
                 clickLed.Fill = Brushes.Yellow;
                 // The new state is the inverse of the last received state, not of the WriteMap.
                 // Yellow marks the click until the next frame repaints the LED red or gray.
-                Datalogger_SIM.DataMap.WriteMap.DigitalInputs[globalIndex - 1].Status = !Datalogger_SIM.DataMap.ReadMap.DigitalInputs[globalIndex - 1].Status;
+                DataMap.WriteMap.DigitalInputs[globalIndex - 1].Status = !DataMap.ReadMap.DigitalInputs[globalIndex - 1].Status;
                 string message = $"{DateTime.Now:HH:mm:ss.fff},  DI[{globalIndex}] Changed to ,{DataMap.WriteMap.DigitalInputs[globalIndex - 1].Status}";
                 writeDebug(message);
             }
@@ -522,16 +522,16 @@ public partial class Simulator_Window : Window
 
     private void AnalogSlider_ValueChanged(object? sender, RangeBaseValueChangedEventArgs e)
     {
-        // 1. Identify which sensor was moved (0 through 7)
+        // Identify which sensor was moved (0 through 7)
         if ((sender as Slider)?.Tag is string tag && int.TryParse(tag, out int sensorIndex))
         {
-            // 2. Cast the slider value to ushort for the WriteMap
+            // Cast the slider value to ushort for the WriteMap
             ushort rawValue = (ushort)((Slider)sender).Value;
 
-            // 3. Update the static WriteMap AnalogInputs array
-            DataMap.WriteMap.AnalogInputs[sensorIndex].Value = (ushort)rawValue;
+            // Update the static WriteMap AnalogInputs array
+            DataMap.WriteMap.AnalogInputs[sensorIndex].Value = rawValue;
 
-            // 4. Update corresponding UI Text for visual feedback during simulation
+            // Update corresponding UI Text for visual feedback during simulation
             var indicators = new[] { ai1Val, ai2Val, ai3Val, ai4Val, ai5Val, ai6Val, ai7Val, ai8Val };
 
             // Inputs 0-4 are scaled (/10), inputs 5-7 are raw
